@@ -1,6 +1,7 @@
 // Replacement of Microsoft's IIS administration library (Microsoft.Web.Administration), written for
 // IIS7Tool: it reads and writes IIS's applicationHost.config itself, in IIS's own layout.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -89,7 +90,7 @@ namespace Microsoft.Web.Administration
             Locations(locationPath).Remove();
         }
 
-        System.Collections.Generic.IEnumerable<XElement> Locations(string locationPath)
+        IEnumerable<XElement> Locations(string locationPath)
         {
             return _root.Elements("location").Where(l => string.Equals((string)l.Attribute("path"), locationPath, StringComparison.OrdinalIgnoreCase));
         }
