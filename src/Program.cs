@@ -158,29 +158,31 @@ namespace TrackIt.Tool.IIS7Tool
         /// </summary>
         static bool VirtualDirectoryExists(string WebSiteName, string VirDirName)
         {
-            ServerManager sm = new ServerManager();
-            // If the site name is unknown, the site is null and the next line throws, which Main
-            // reports as -9.
-            Site site = sm.Sites[WebSiteName];
-            string Application;
-            bool boolReturn = false;
-
-            if (site.Applications.Count > 0)
+            using (ServerManager sm = new ServerManager())
             {
-                foreach (Microsoft.Web.Administration.Application application in site.Applications)
+                // If the site name is unknown, the site is null and the next line throws, which Main
+                // reports as -9.
+                Site site = sm.Sites[WebSiteName];
+                string Application;
+                bool boolReturn = false;
+
+                if (site.Applications.Count > 0)
                 {
-                    Application = application.Path;
-                    if (Application.StartsWith("/"))
-                        Application = Application.Remove(0, 1);
-                    if (string.Equals(VirDirName, Application, StringComparison.OrdinalIgnoreCase))
+                    foreach (Microsoft.Web.Administration.Application application in site.Applications)
                     {
-                        boolReturn = true;
-                        break;
+                        Application = application.Path;
+                        if (Application.StartsWith("/"))
+                            Application = Application.Remove(0, 1);
+                        if (string.Equals(VirDirName, Application, StringComparison.OrdinalIgnoreCase))
+                        {
+                            boolReturn = true;
+                            break;
+                        }
                     }
                 }
-            }
 
-            return boolReturn;
+                return boolReturn;
+            }
         }
 
         static void CreateVirtualDirectories(string WebSiteName, string TIWebVirDirName, string PRVirDirName, string WebRootFolder)
@@ -272,14 +274,13 @@ namespace TrackIt.Tool.IIS7Tool
             // add default document
             ConfigurationElement clearElement = filesCollection.CreateElement("clear");
 
-            // The clear element goes in at index 0 first, then the document entry is also inserted
-            // at index 0, so the final order is the document entry followed by clear. Inserting
-            // the entry first would leave clear in front of it.
+            // The clear element goes in at index 0 first, then the document entry right after it,
+            // so the inherited documents are cleared and this entry is the one left.
             filesCollection.AddAt(0, clearElement);
             ConfigurationElement fileElement = filesCollection.CreateElement("add");
 
             fileElement["value"] = DefaultDocument;
-            filesCollection.AddAt(0, fileElement);
+            filesCollection.AddAt(1, fileElement);
 
             if (EnableWindowsAuthentication)
             {
@@ -518,28 +519,29 @@ namespace TrackIt.Tool.IIS7Tool
 
             List<string> webSites = new List<string>();
 
-            ServerManager SM = new ServerManager();
-
-            if (SM.Sites.Count > 0)
+            using (ServerManager SM = new ServerManager())
             {
-                foreach (Site site in SM.Sites)
+                if (SM.Sites.Count > 0)
                 {
-                    webSites.Add(site.Name);
-                }
-
-                webSites.Sort();
-
-                using (StreamWriter SW = File.CreateText(logFile))
-                {
-                    foreach (string site in webSites)
+                    foreach (Site site in SM.Sites)
                     {
-                        SW.WriteLine(site);
+                        webSites.Add(site.Name);
+                    }
+
+                    webSites.Sort();
+
+                    using (StreamWriter SW = File.CreateText(logFile))
+                    {
+                        foreach (string site in webSites)
+                        {
+                            SW.WriteLine(site);
+                        }
                     }
                 }
-            }
 
-            // The site count doubles as the exit code, so 0 means no sites rather than failure.
-            return SM.Sites.Count;
+                // The site count doubles as the exit code, so 0 means no sites rather than failure.
+                return SM.Sites.Count;
+            }
         }
     }
 }

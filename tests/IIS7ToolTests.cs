@@ -97,7 +97,8 @@ public class IIS7ToolTests : IDisposable
             Assert.Equal("TrackItWeb", (string)App(path).Attribute("applicationPool"));
             Assert.Equal("/srv/track it/" + folder, (string)App(path).Element("virtualDirectory").Attribute("physicalPath"));
             Assert.Equal("true", (string)Location(path).Element("defaultDocument").Attribute("enabled"));
-            Assert.Equal(document, (string)Location(path).XPathSelectElement("defaultDocument/files/add").Attribute("value"));
+            Assert.Equal(new[] { "clear", document }, Location(path).XPathSelectElements("defaultDocument/files/*")
+                                                          .Select(file => (string)file.Attribute("value") ?? file.Name.LocalName));
             Assert.Equal(windowsAuth, Location(path).XPathSelectElement("security/authentication/windowsAuthentication[@enabled='true']") != null);
         }
     }
