@@ -464,7 +464,6 @@ namespace TrackIt.Tool.IIS7Tool
             using (ServerManager manager = new ServerManager())
             {
                 Site webSite = manager.Sites[WebSiteName];
-                ConfigurationElementCollection bindingsCollection = webSite.GetCollection("bindings");
 
                 foreach (Binding binding in webSite.Bindings)
                 {
